@@ -207,9 +207,11 @@ int FtpFindFirstFile(int hConnect, const char *searchFile, FINDDATA *findData, i
     fclose(f);
     find = calloc(1, sizeof(HANDLE));
     for (line = ok ? strtok_r(listing, "\r\n", &save) : NULL; line; line = strtok_r(NULL, "\r\n", &save)) {
-        char *name = strchr(line, ' '), *type = strcasestr(line, "type="), *size = strcasestr(line, "size=");
-        char *modify = strcasestr(line, "modify=");
-        if (!name++ || !strcmp(name, ".") || !strcmp(name, "..") || (type && strchr("cCpP", type[5]))) continue;
+        char *name = strchr(line, ' ');
+        if (!name) continue;
+        *name++ = 0; /* the facts before the name */
+        char *type = strcasestr(line, "type="), *size = strcasestr(line, "size="), *modify = strcasestr(line, "modify=");
+        if (!strcmp(name, ".") || !strcmp(name, "..") || (type && strchr("cCpP", type[5]))) continue;
         if (*pattern && strcmp(pattern, "*.*") && fnmatch(pattern, name, 0)) continue;
         find->found = realloc(find->found, ++find->count * sizeof(FINDDATA));
         FINDDATA *e = memset(&find->found[find->count - 1], 0, sizeof(FINDDATA));
