@@ -73,14 +73,14 @@ static CURL *request(HANDLE *c, const char *path, int dir)
 static int command(int hConnect, const char *verb1, const char *name1, const char *verb2, const char *name2)
 {
     HANDLE *c = get(hConnect);
+    const char *verbs[] = { verb1, verb2 }, *names[] = { name1, name2 };
     char path[4096], line[4200];
     struct curl_slist *list = NULL;
     if (!c || !c->curl) return 0;
-    resolve(c, name1, path);
-    list = curl_slist_append(list, (snprintf(line, sizeof line, "%s %s", verb1, path), line));
-    if (verb2) {
-        resolve(c, name2, path);
-        list = curl_slist_append(list, (snprintf(line, sizeof line, "%s %s", verb2, path), line));
+    for (int i = 0; i < 2 && verbs[i]; i++) {
+        resolve(c, names[i], path);
+        snprintf(line, sizeof line, "%s %s", verbs[i], path);
+        list = curl_slist_append(list, line);
     }
     CURL *curl = request(c, "/", 1);
     curl_easy_setopt(curl, CURLOPT_NOBODY, 1L);
