@@ -39,6 +39,12 @@ static int add(HANDLE *h)
 
 static HANDLE *get(int i) { return i > 0 && i < 256 ? handles[i] : NULL; }
 
+static HANDLE *connection(int i)
+{
+    HANDLE *h = get(i);
+    return h && h->curl ? h : NULL;
+}
+
 /* name against the kept directory, with "." and ".." resolved */
 static void resolve(HANDLE *c, const char *name, char *out)
 {
@@ -72,11 +78,11 @@ static CURL *request(HANDLE *c, const char *path, int dir)
 /* sends FTP commands, each naming a path; succeeds when the server accepts all */
 static int command(int hConnect, const char *verb1, const char *name1, const char *verb2, const char *name2)
 {
-    HANDLE *c = get(hConnect);
+    HANDLE *c = connection(hConnect);
     const char *verbs[] = { verb1, verb2 }, *names[] = { name1, name2 };
     char path[4096], line[4200];
     struct curl_slist *list = NULL;
-    if (!c || !c->curl) return 0;
+    if (!c) return 0;
     for (int i = 0; i < 2 && verbs[i]; i++) {
         resolve(c, names[i], path);
         snprintf(line, sizeof line, "%s %s", verbs[i], path);
@@ -126,10 +132,10 @@ int InternetCloseHandle(int hInternet)
 int FtpGetFile(int hConnect, const char *remoteFile, const char *newFile, int failIfExists,
                int attributes, int flags, int context)
 {
-    HANDLE *c = get(hConnect);
+    HANDLE *c = connection(hConnect);
     char path[4096];
     FILE *f;
-    if (!c || !c->curl || (failIfExists && access(newFile, F_OK) == 0) || !(f = fopen(newFile, "wb"))) return 0;
+    if (!c || (failIfExists && access(newFile, F_OK) == 0) || !(f = fopen(newFile, "wb"))) return 0;
     resolve(c, remoteFile, path);
     CURL *curl = request(c, path, 0);
     curl_easy_setopt(curl, CURLOPT_WRITEDATA, f);
@@ -141,10 +147,10 @@ int FtpGetFile(int hConnect, const char *remoteFile, const char *newFile, int fa
 
 int FtpPutFile(int hConnect, const char *localFile, const char *newRemoteFile, int flags, int context)
 {
-    HANDLE *c = get(hConnect);
+    HANDLE *c = connection(hConnect);
     char path[4096];
     FILE *f;
-    if (!c || !c->curl || !(f = fopen(localFile, "rb"))) return 0;
+    if (!c || !(f = fopen(localFile, "rb"))) return 0;
     resolve(c, newRemoteFile, path);
     CURL *curl = request(c, path, 0);
     curl_easy_setopt(curl, CURLOPT_UPLOAD, 1L);
@@ -171,9 +177,9 @@ int FtpCreateDirectory(int hConnect, const char *directory)
 
 int FtpSetCurrentDirectory(int hConnect, const char *directory)
 {
-    HANDLE *c = get(hConnect);
+    HANDLE *c = connection(hConnect);
     char path[4096];
-    if (!c || !c->curl) return 0;
+    if (!c) return 0;
     resolve(c, directory, path);
     CURL *curl = request(c, path, 1);
     curl_easy_setopt(curl, CURLOPT_NOBODY, 1L);
@@ -184,18 +190,18 @@ int FtpSetCurrentDirectory(int hConnect, const char *directory)
 
 int FtpGetCurrentDirectory(int hConnect, char *currentDirectory, int *length)
 {
-    HANDLE *c = get(hConnect);
-    if (!c || !c->curl || *length <= (int)strlen(c->cwd)) return 0;
+    HANDLE *c = connection(hConnect);
+    if (!c || *length <= (int)strlen(c->cwd)) return 0;
     *length = sprintf(currentDirectory, "%s", c->cwd);
     return 1;
 }
 
 int FtpFindFirstFile(int hConnect, const char *searchFile, FINDDATA *findData, int flags, int context)
 {
-    HANDLE *c = get(hConnect), *find;
+    HANDLE *c = connection(hConnect), *find;
     char path[4096], dir[4096], *listing = NULL, *line, *save;
     size_t size = 0;
-    if (!c || !c->curl) return 0;
+    if (!c) return 0;
     const char *slash = strrchr(searchFile, '/'), *pattern = slash ? slash + 1 : searchFile;
     snprintf(dir, sizeof dir, "%.*s", slash ? (int)(slash - searchFile) + 1 : 0, searchFile);
     resolve(c, dir, path);
