@@ -92,13 +92,11 @@ namespace FTP
     
         public void Open(string URL, string UserName, string Password)
         {
-            string a, b, c = "PosPDA";
+            string stProxyBypass, stProxy, stAgent = "PosPDA";
 
-            int d = INTERNET_OPEN_TYPE_DIRECT;
- 
-            b = "";
-            a = "";
-            hInternet = InternetOpen(ref c, d, ref b, ref a, INTERNET_OPEN_TYPE_PRECONFIG );
+            stProxy = "";
+            stProxyBypass = "";
+            hInternet = InternetOpen(ref stAgent, INTERNET_OPEN_TYPE_DIRECT, ref stProxy, ref stProxyBypass, INTERNET_OPEN_TYPE_PRECONFIG );
 
             hFtp = InternetConnect(hInternet, ref URL, INTERNET_DEFAULT_FTP_PORT, ref UserName, ref Password, INTERNET_SERVICE_FTP, INTERNET_FLAG_PASSIVE, nID);
             if (hFtp == 0)
