@@ -181,16 +181,14 @@ namespace FTP
 
             int hFind;
             System.Collections.ArrayList aryEntry = new System.Collections.ArrayList();
-            cDirEntry oDirEntry = new cDirEntry();
             hFind = FtpFindFirstFile(hFtp, ref Filter, ref findData, INTERNET_FLAG_RELOAD, nID);
 
             if(hFind != 0 && ((findData.dwFileAttributes & FILE_ATTRIBUTE_DIRECTORY) == 0 && Dir == false ||
                 ((findData.dwFileAttributes & FILE_ATTRIBUTE_DIRECTORY) > 0 && Dir == true)))
             {
-                oDirEntry.dDate = GetTime(findData.ftLastWriteTime);
                 aryEntry.Add(findData.cFileName);
 
-                aryEntry.Add(oDirEntry.dDate.Ticks.ToString(cul));
+                aryEntry.Add(GetTime(findData.ftLastWriteTime).Ticks.ToString(cul));
 
                 if(Dir){ aryEntry.Add("0"); }else{ aryEntry.Add(findData.nFileSizeLow.ToString(cul)); }
             }
@@ -199,14 +197,13 @@ namespace FTP
                 if ((((findData.dwFileAttributes & FILE_ATTRIBUTE_DIRECTORY) == 0) && Dir == false) ||
                     ((findData.dwFileAttributes & FILE_ATTRIBUTE_DIRECTORY) > 0) && Dir == true)
                 {
-                    oDirEntry.dDate = GetTime(findData.ftLastWriteTime);
                     aryEntry.Add(findData.cFileName);
-                    aryEntry.Add(oDirEntry.dDate.Ticks.ToString(cul));
+                    aryEntry.Add(GetTime(findData.ftLastWriteTime).Ticks.ToString(cul));
                     if(Dir){ aryEntry.Add("0"); }else{ aryEntry.Add(findData.nFileSizeLow.ToString(cul)); }
                 }
             }
             InternetCloseHandle(hFind);
-            return (string[])(aryEntry.ToArray( "".GetType()) );
+            return (string[])aryEntry.ToArray(typeof(string));
 
         }
 
