@@ -209,19 +209,15 @@ namespace FTP
 
         private DateTime GetTime(FILETIME lpTime)
         {
-            DateTime oNew;
             byte[] AllTime = new byte[8];
             byte[] HighTime;
-            byte[] LowTime = new byte[4];
-            HighTime = new byte[4];
+            byte[] LowTime;
             LowTime = System.BitConverter.GetBytes(lpTime.dwLowDateTime);
             HighTime = System.BitConverter.GetBytes(lpTime.dwHighDateTime);
             LowTime.CopyTo(AllTime, 0);
             HighTime.CopyTo(AllTime, 4);
             DateTime oTime = new DateTime(BitConverter.ToInt64(AllTime, 0));
-            oNew = oTime;
-            oNew = oNew.AddYears(1600);
-            return ( oNew );
+            return ( oTime.AddYears(1600) );
         }
 
         private FILETIME SetTime(System.DateTime oTime)
